@@ -118,7 +118,7 @@ namespace makeTextureSets
 
                  // The set is written beside its images, since mBasename holds the relative path
                  // and base name.
-                 string outputFileName = string.Format("{0}\\{1}.texture_set.json", rootDir.FullName, mBasename );
+                 string outputFileName = string.Format("{0}/{1}.texture_set.json", rootDir.FullName, mBasename );
 
                 if( File.Exists( outputFileName ) )
                 {
@@ -523,7 +523,7 @@ namespace makeTextureSets
             }
 
             // save it
-            string outPath = string.Format("{0}\\textures_list.json", rootDir.FullName);
+            string outPath = string.Format("{0}/textures_list.json", rootDir.FullName);
             LOG(string.Format(" - Writing 'textures_list.json'in {0}", outPath));
 
             string json = JsonConvert.SerializeObject(outputList, Formatting.Indented);

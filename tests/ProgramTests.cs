@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace makeTextureSets.Tests
@@ -32,6 +33,17 @@ namespace makeTextureSets.Tests
             Assert.Empty(Directory.GetFiles(mPack, "*.texture_set.json", SearchOption.AllDirectories));
             Assert.Empty(Directory.GetFiles(mPack, "textures_list.json", SearchOption.AllDirectories));
         }
+
+        private string Read(string file) => File.ReadAllText(Path.Combine(mPack, file));
+
+        private void AssertJson(string expected, string file)
+        {
+            JToken written = JToken.Parse(Read(file));
+            Assert.True(JToken.DeepEquals(JToken.Parse(expected), written), file + " holds " + written);
+        }
+
+        private static string TextureSet(string layers) =>
+            "{'format_version': '1.16.100', 'minecraft:texture_set': {" + layers + "}}";
 
         // Starts makeTextureSets on the pack with standard input closed; returns exit code and output.
         private (int, string) Run(params string[] options)
@@ -84,6 +96,40 @@ namespace makeTextureSets.Tests
             Assert.NotEqual(0, code);
             Assert.Contains("Missing color texture: blocks/stone", output);
             AssertNothingWritten();
+        }
+
+        [Fact]
+        public void WritesTextureSetsAndListsForPackAndSubpacks()
+        {
+            Make("manifest.json", "textures/blocks/stone.png", "textures/blocks/stone_mer.png",
+                 "textures/blocks/stone_normal.tga", "textures/blocks/dirt.png", "textures/blocks/dirt.tga",
+                 "textures/top.jpg", "subpacks/hi/textures/blocks/stone.png");
+
+            var (code, output) = Run();
+            Assert.Equal(0, code);
+            Assert.Contains("will be ignored:" + Environment.NewLine + "       - blocks/dirt.png", output);
+
+            AssertJson(TextureSet("'color': 'stone', 'metalness_emissive_roughness': 'stone_mer', 'normal': 'stone_normal'"),
+                       "textures/blocks/stone.texture_set.json");
+            AssertJson(TextureSet("'color': 'dirt'"), "textures/blocks/dirt.texture_set.json");
+            AssertJson(TextureSet("'color': 'top'"), "textures/top.texture_set.json");
+            AssertJson("['textures/blocks/dirt', 'textures/blocks/stone', 'textures/top']", "textures/textures_list.json");
+
+            AssertJson(TextureSet("'color': 'stone'"), "subpacks/hi/textures/blocks/stone.texture_set.json");
+            AssertJson("['textures/blocks/stone']", "subpacks/hi/textures/textures_list.json");
+        }
+
+        [Fact]
+        public void SecondRunLeavesAnExistingTextureSetAsItIs()
+        {
+            Make("manifest.json", "textures/blocks/stone.png", "textures/blocks/stone_normal.png");
+            Assert.Equal(0, Run().Item1);
+            File.WriteAllText(Path.Combine(mPack, "textures/blocks/stone.texture_set.json"), "by hand");
+
+            var (code, output) = Run();
+            Assert.Equal(0, code);
+            Assert.Contains("texture_set for blocks/stone already exists. Leaving it as is!", output);
+            Assert.Equal("by hand", Read("textures/blocks/stone.texture_set.json"));
         }
     }
 }
