@@ -543,10 +543,10 @@ namespace makeTextureSets
 
         //===========================================================
         // program toplevel entrypoint
-        static int Main( string root = "" )
+        static int Main( string root = "", bool verbose = false, bool clean = false )
         {
-            mVerboseMode = false;
-            mCleanTextureSets = false;
+            mVerboseMode = verbose;
+            mCleanTextureSets = clean;
 
             // set rootDir to root passed in, or the current working directory, if not
             mRootDir = new DirectoryInfo(( 0 == root.Length ) ? Directory.GetCurrentDirectory() : root);

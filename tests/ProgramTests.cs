@@ -131,5 +131,23 @@ namespace makeTextureSets.Tests
             Assert.Contains("texture_set for blocks/stone already exists. Leaving it as is!", output);
             Assert.Equal("by hand", Read("textures/blocks/stone.texture_set.json"));
         }
+
+        [Fact]
+        public void CleanWritesTextureSetsAnewAndVerbosePrintsTheDetails()
+        {
+            Make("manifest.json", "textures/blocks/stone.png", "textures/blocks/stone_normal.png");
+            var (code, output) = Run();
+            Assert.Equal(0, code);
+            Assert.DoesNotContain("found 'manifest.json'", output);
+            Assert.DoesNotContain("Discovering image files in", output);
+            File.WriteAllText(Path.Combine(mPack, "textures/blocks/stone.texture_set.json"), "by hand");
+
+            (code, output) = Run("--clean", "--verbose");
+            Assert.Equal(0, code);
+            Assert.Contains("Removed 1 files, failed 0", output);
+            Assert.Contains("found 'manifest.json'", output);
+            Assert.Contains("Discovering image files in", output);
+            AssertJson(TextureSet("'color': 'stone', 'normal': 'stone_normal'"), "textures/blocks/stone.texture_set.json");
+        }
     }
 }
