@@ -40,9 +40,9 @@ namespace makeTextureSets
         private class ImageLayerInfo
         {
             public string mLayerName;
-            public System.Collections.Generic.List<string> mLayerSuffixes;
+            public List<string> mLayerSuffixes;
 
-            public ImageLayerInfo(string name, System.Collections.Generic.List<string> suffixes)
+            public ImageLayerInfo(string name, List<string> suffixes)
             {
                 mLayerName = name;
                 mLayerSuffixes = suffixes;
@@ -155,7 +155,7 @@ namespace makeTextureSets
             // buildBundleList
             // Build a list of texture set definitions, given a list
             // of discovered image files.
-            public bool buildBundleList(System.Collections.Generic.List<ImageFileInfoEntry> discoveredImages)
+            public bool buildBundleList(List<ImageFileInfoEntry> discoveredImages)
             {
                 bool bWasNoErrors = true;
                 DEVLOG(string.Format(" - Generating textureset list"));
