@@ -91,13 +91,12 @@ namespace makeTextureSets
             public void addLayer( string layer, string filename )
             {
                 // clean up the filename
-                string filenameWithoutExtension = filename;
                 // Backslashes become forward slashes so the JSON holds the same separator on every
                 // platform.
-                filenameWithoutExtension = filenameWithoutExtension.Replace('\\', '/');
+                filename = filename.Replace('\\', '/');
 
                 // stash it
-                mLayers.Add( layer, filenameWithoutExtension );
+                mLayers.Add( layer, filename );
             }
 
             private class _BundleOut
